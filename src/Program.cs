@@ -47,7 +47,8 @@ namespace CalmeZa.Launcher
             ms.AddAccessRule(new MutexAccessRule(new SecurityIdentifier(
                 WellKnownSidType.WorldSid, null), MutexRights.FullControl, AccessControlType.Allow));
             var mutex = new Mutex(false, "Global\\IERP" + ider);
-            mutex.SetAccessControl(ms);
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                mutex.SetAccessControl(ms);
             try
             {
                 if (mutex.WaitOne(0, false))
