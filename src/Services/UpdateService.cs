@@ -22,7 +22,7 @@ namespace CalmeZa.Launcher.Services
         public static bool UpdateAvailalble = false;
         static HttpClient client = new HttpClient();
 
-        static readonly string IerpVersionApi = "https://updates.example/api/version/ierp";
+        static readonly string IerpVersionApi = Environment.GetEnvironmentVariable("IERP_UPDATE_API") ?? "https://updates.example/api/version/ierp";
         static readonly string filePrefix = "IERP_update_*";
         public static bool IsBeta = false;
 
