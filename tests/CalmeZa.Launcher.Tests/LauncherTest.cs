@@ -68,20 +68,15 @@ namespace CalmeZa.Launcher.Tests
             return port;
         }
 
-        protected static async Task<string> Get(int port, string path)
+        /// <summary>Retries until the server stand-in answers GET /version.</summary>
+        protected static async Task<string> WaitForServer(int port)
         {
             using (var client = new System.Net.Http.HttpClient())
-                return await client.GetStringAsync($"http://localhost:{port}/{path}");
-        }
-
-        /// <summary>Retries until the server stand-in answers.</summary>
-        protected static async Task<string> WaitForServer(int port, string path = "version")
-        {
-            for (int i = 0; ; i++)
-            {
-                try { return await Get(port, path); }
-                catch (Exception) when (i < 100) { await Task.Delay(200); }
-            }
+                for (int i = 0; ; i++)
+                {
+                    try { return await client.GetStringAsync($"http://localhost:{port}/version"); }
+                    catch (Exception) when (i < 100) { await Task.Delay(200); }
+                }
         }
 
         /// <summary>Runs the action while a timer on this thread closes every message box it opens.</summary>
