@@ -67,10 +67,11 @@ namespace System.ServiceProcess
                 throw new InvalidOperationException($"Usługa {ServiceName} już działa.");
             var binPath = File.ReadAllText(Path.Combine(Folder, "binPath"));
             var end = binPath.IndexOf(".exe", StringComparison.OrdinalIgnoreCase) + ".exe".Length;
-            var process = Process.Start(new ProcessStartInfo(binPath.Substring(0, end).Trim('"'), binPath.Substring(end).TrimStart('"').Trim())
+            var exe = binPath.Substring(0, end).Trim('"');
+            var process = Process.Start(new ProcessStartInfo(exe, binPath.Substring(end).TrimStart('"').Trim())
             {
                 UseShellExecute = false,
-                WorkingDirectory = Path.GetDirectoryName(binPath.Substring(0, end).Trim('"')),
+                WorkingDirectory = Path.GetDirectoryName(exe),
             });
             File.WriteAllText(PidFile, process.Id.ToString());
         }
