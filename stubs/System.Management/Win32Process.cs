@@ -24,7 +24,7 @@ namespace System.Management
         {
             if (methodName != "GetOwner")
                 throw new NotSupportedException(methodName);
-            args[0] = properties["Owner"];
+            args[0] = UserName((string)properties["Uid"]);
             return 0;
         }
 
@@ -44,7 +44,7 @@ namespace System.Management
                     ["ProcessId"] = pid,
                     ["Name"] = name,
                     ["CommandLine"] = string.Join(" ", argv),
-                    ["Owner"] = UserName(uid),
+                    ["Uid"] = uid,
                 });
             }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is InvalidOperationException)
