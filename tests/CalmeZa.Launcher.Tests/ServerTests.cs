@@ -63,6 +63,7 @@ namespace CalmeZa.Launcher.Tests
             IERPHelper.Instance.KillAllIerpProcess();
 
             Assert.True(mine.WaitForExit(15000));
+            await Task.Delay(5000); // the kill pass that follows the exit request, 3 s later
             Assert.False(other.HasExited);
             other.Kill();
         }
