@@ -43,14 +43,16 @@ namespace CalmeZa.Launcher.Tests
                 Assert.Equal("2.0", offered.Version);
                 Assert.True(File.Exists("IERP_update_2.0.zip"));
                 Assert.Equal(100.0, progress);
-                for (int i = 0; i < 50 && !File.Exists(Path.Combine("IERP", "notifications.txt")); i++)
+                var notifications = Path.Combine("IERP", "notifications.txt");
+                for (int i = 0; i < 50 && !(File.Exists(notifications) && File.ReadAllText(notifications).Length > 0); i++)
                     await Task.Delay(200);
-                Assert.Contains("Aktualizacja dostępna", File.ReadAllText(Path.Combine("IERP", "notifications.txt")));
+                Assert.Contains("Aktualizacja dostępna", File.ReadAllText(notifications));
 
                 UpdateService.IsBeta = true;
                 Assert.Equal("2.1", (await UpdateService.DlUpdateIfNeeded("2.0")).VersionBeta);
                 Assert.True(File.Exists("IERP_update_2.1.zip"));
                 Assert.False(File.Exists("IERP_update_2.0.zip"));
+
             }
             finally
             {
