@@ -71,7 +71,7 @@ namespace CalmeZa.Launcher.Services
                 var dlTask = DownloadZipFromUrl(IsBeta ? versionResponse.DlPathBeta : versionResponse.DlPath, filename);
 
                 await Task.WhenAny(dlTask, timeoutTask);
-                if (!dlTask.IsCompleted)
+                if (dlTask.Status != TaskStatus.RanToCompletion)
                     throw new Exception("Problem przy pobieraniu aktualizacji...");
                 UpdateAvailalble = true;
             }
@@ -121,7 +121,7 @@ namespace CalmeZa.Launcher.Services
 
             var tmpFileName = System.IO.Path.GetTempFileName();
             using (var response = await client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead))
-            using (var ms = await response.Content.ReadAsStreamAsync())
+            using (var ms = await response.EnsureSuccessStatusCode().Content.ReadAsStreamAsync())
             using (var fileStream = new System.IO.FileStream(tmpFileName, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.None, 8192, true))
             {
                 var totalDownloadSize = response.Content.Headers.ContentLength;

@@ -34,7 +34,9 @@ namespace CalmeZa.Launcher.Tests
                 while (true)
                 {
                     var context = updateServer.GetContext();
-                    var bytes = File.ReadAllBytes(Path.Combine(UpdatesDir, context.Request.Url.AbsolutePath.Trim('/')));
+                    var file = Path.Combine(UpdatesDir, context.Request.Url.AbsolutePath.Trim('/'));
+                    context.Response.StatusCode = File.Exists(file) ? 200 : 404;
+                    var bytes = File.Exists(file) ? File.ReadAllBytes(file) : new byte[0];
                     context.Response.ContentLength64 = bytes.Length;
                     context.Response.OutputStream.Write(bytes, 0, bytes.Length);
                     context.Response.Close();
