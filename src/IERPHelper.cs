@@ -123,7 +123,7 @@ namespace CalmeZa.Launcher
                 {
                     foreach (ManagementObject process in results)
                     {
-                        if (process["CommandLine"] != null)
+                        if (process["CommandLine"] != null && process["CommandLine"].ToString().Contains($"ider={Program.ider}"))
                         {
                             return process["CommandLine"].ToString();
                         }
@@ -150,11 +150,11 @@ namespace CalmeZa.Launcher
                 {
                     var matched = r.Match(cmdArgs);
                     var port = matched.Groups[1].Value;
-                    var tmpClient = new HttpClient()
+                    using (var tmpClient = new HttpClient()
                     {
                         BaseAddress = new Uri("http://localhost:" + port)
-                    };
-                    _ = await tmpClient.GetAsync("exit");
+                    })
+                        _ = await tmpClient.GetAsync("exit");
                     await Task.Delay(3000);
                 }
             }
@@ -177,7 +177,7 @@ namespace CalmeZa.Launcher
                         }
                         catch (Exception ex)
                         {
-
+                            continue;
                         }
                         var pid = Convert.ToInt32(proc["ProcessId"]);
                         if (pid != 0)//sometimes we get process with id=0, so we want to avoid that
@@ -187,7 +187,7 @@ namespace CalmeZa.Launcher
             }
             catch (Exception ex)
             {
-                throw;
+                Console.WriteLine(ex);
             }
         }
 
