@@ -215,7 +215,7 @@ namespace CalmeZa.Launcher
             psi.WorkingDirectory = fullPath;
             psi.Arguments = $"--urls \"http://*:{port}\" --ierp:appType={selectedAppType}";
             if (!string.IsNullOrWhiteSpace(databaseName))
-                psi.Arguments += " --ierp:dbName=" + databaseName;
+                psi.Arguments += " --ierp:dbName=\"" + databaseName + "\"";
 
             if (!string.IsNullOrEmpty(Program.ider))
                 psi.Arguments += $" --ider={Program.ider}";
