@@ -241,7 +241,7 @@ namespace CalmeZa.Launcher
             return true;
         }
 
-        public bool IsIerpRuning => proc.HasExited;
+        public bool IsIerpRuning => !proc.HasExited;
 
         public async Task Stop()
         {
