@@ -183,7 +183,7 @@ namespace CalmeZa.Launcher
                 int exitCode = process.ExitCode;
                 if (exitCode != 0)
                 {
-                    MessageBox.Show($"Błąd CMD! Kod błędu: {exitCode}", "Błąd", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    throw new Exception($"Błąd CMD! Kod błędu: {exitCode}");
                 }
             }
         }
