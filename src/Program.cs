@@ -38,6 +38,8 @@ namespace CalmeZa.Launcher
             }
             if (args.Contains("--service"))
             {
+                System.IO.Directory.SetCurrentDirectory(Path.GetDirectoryName(exePath));
+                SetInstanceIdentifier();
                 ServiceBase.Run(new WindowsFormsService());
                 return;
             }

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.ServiceProcess;
 using Xunit;
@@ -15,6 +16,7 @@ namespace CalmeZa.Launcher.Tests
                 ".mono/registry/CurrentUser/software/microsoft/windows/currentversion/run"));
             var name = "IxsaRen" + Program.ider;
             var exe = Path.Combine(BinDir, "CalmeZa.Launcher.exe");
+            File.WriteAllText(Path.Combine(BinDir, "ider.jm"), Program.ider); // the service is the instance of its program's folder
 
             Assert.True(ClosingMessageBoxes(() => ServiceHelper.InstallService(name, exe)));
             Assert.True(ServiceHelper.IsServiceRegistered(name));
@@ -22,8 +24,14 @@ namespace CalmeZa.Launcher.Tests
 
             Assert.True(ClosingMessageBoxes(() => ServiceHelper.StartService(name)));
             Assert.Equal(ServiceControllerStatus.Running, new ServiceController(name).Status);
+            var server = Path.Combine(Dir, "IERP", "CalmeZa.exe");
+            var mine = Process.Start(server, $"--urls \"http://*:{FreePort()}\" --ider={Program.ider}");
+            var other = Process.Start(server, $"--urls \"http://*:{FreePort()}\" --ider=X{Program.ider}");
             Assert.True(ClosingMessageBoxes(() => ServiceHelper.StopService(name)));
             Assert.Equal(ServiceControllerStatus.Stopped, new ServiceController(name).Status);
+            Assert.True(mine.WaitForExit(5000));
+            Assert.False(other.HasExited);
+            other.Kill();
 
             Assert.True(ClosingMessageBoxes(() => ServiceHelper.UninstallService(name)));
             Assert.False(ServiceHelper.IsServiceRegistered(name));
