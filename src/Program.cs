@@ -19,7 +19,7 @@ namespace CalmeZa.Launcher
         public static string exePath => Application.ExecutablePath;
 
         [STAThread]
-        static async Task Main(string[] args)
+        static void Main(string[] args)
         {
             if (args.Length >= 2)
             {
@@ -60,7 +60,7 @@ namespace CalmeZa.Launcher
                     if (args.Length > 1)
                     {
                         if (args[1] == "fromService")
-                            await Task.Delay(TimeSpan.FromMinutes(1));
+                            Thread.Sleep(TimeSpan.FromMinutes(1));
                     }
                     IERPHelper.Instance.KillAllIerpProcess();
                     Application.EnableVisualStyles();
