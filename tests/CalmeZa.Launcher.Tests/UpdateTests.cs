@@ -54,8 +54,8 @@ namespace CalmeZa.Launcher.Tests
                 Assert.False(File.Exists("IERP_update_2.0.zip"));
 
                 // a download that the server refuses is no update, and is tried again at the next check
-                File.WriteAllText(Path.Combine(UpdatesDir, "ierp.json"),
-                    $"{{\"version\":\"3.0\",\"versionBeta\":\"3.0\",\"dlPath\":\"{UpdatePrefix}none.zip\",\"dlPathBeta\":\"{UpdatePrefix}none.zip\"}}");
+                OfferUpdate("3.0", "3.0");
+                File.Delete(Path.Combine(UpdatesDir, "ierp-3.0.zip"));
                 Assert.Null(await UpdateService.DlUpdateIfNeeded("2.0"));
                 Assert.False(File.Exists("IERP_update_3.0.zip"));
             }
