@@ -50,36 +50,36 @@ namespace CalmeZa.Launcher
         {
             var curUser = Environment.UserName;
             var subiektProcs = Process.GetProcessesByName("Subiekt");
-            foreach (var subVersionProc in subiektProcs)
+            foreach (var subiektProc in subiektProcs)
             {
                 try
                 {
-                    string owner = GetProcessOwner(subVersionProc.Id);
+                    string owner = GetProcessOwner(subiektProc.Id);
 
                     if (owner != null && owner.Equals(curUser, StringComparison.OrdinalIgnoreCase))
                     {
-                        if (!subVersionProc.HasExited)
+                        if (!subiektProc.HasExited)
                         {
-                            Console.WriteLine($"Zabijam Subiekt (PID: {subVersionProc.Id}), właściciel: {owner}");
-                            subVersionProc.Kill();
-                            subVersionProc.WaitForExit();
+                            Console.WriteLine($"Zabijam Subiekt (PID: {subiektProc.Id}), właściciel: {owner}");
+                            subiektProc.Kill();
+                            subiektProc.WaitForExit();
                         }
                     }
                     else
                     {
-                        Console.WriteLine($"Pomijam Subiekt (PID: {subVersionProc.Id}), właściciel: {owner}");
+                        Console.WriteLine($"Pomijam Subiekt (PID: {subiektProc.Id}), właściciel: {owner}");
                     }}
                 catch (System.ComponentModel.Win32Exception ex)
                 {
-                    Console.WriteLine($"Brak uprawnień do Subiekt (PID: {subVersionProc.Id}): {ex.Message}");
+                    Console.WriteLine($"Brak uprawnień do Subiekt (PID: {subiektProc.Id}): {ex.Message}");
                 }
                 catch (InvalidOperationException ex)
                 {
-                    Console.WriteLine($"Proces Subiekt (PID: {subVersionProc.Id}) już nie istnieje: {ex.Message}");
+                    Console.WriteLine($"Proces Subiekt (PID: {subiektProc.Id}) już nie istnieje: {ex.Message}");
                 }
                 catch (Exception ex)
                 {
-                    Console.WriteLine($"Błąd przy zabijaniu Subiekt (PID: {subVersionProc.Id}): {ex.Message}");
+                    Console.WriteLine($"Błąd przy zabijaniu Subiekt (PID: {subiektProc.Id}): {ex.Message}");
                 }
             }
 
@@ -148,7 +148,7 @@ namespace CalmeZa.Launcher
                 var cmdArgs = GetCommandLine("CalmeZa.exe");
                 if (cmdArgs != null && cmdArgs.Contains($"ider={Program.ider}"))
                 {
-                    var matched = r.Match(cmdArgs);
+                    var matched = portRegex.Match(cmdArgs);
                     var port = matched.Groups[1].Value;
                     using (var tmpClient = new HttpClient()
                     {
@@ -270,7 +270,7 @@ namespace CalmeZa.Launcher
             proc.Kill();
         }
 
-        static Regex r = new Regex(@"urls.*:(\d+)");
+        static Regex portRegex = new Regex(@"urls.*:(\d+)");
 
         internal void ShowUpdateNotification()
         {
