@@ -40,9 +40,7 @@ namespace CalmeZa.Launcher
 
         public async Task<string> GetCurrentVersion()
         {
-            var resp = await client.GetStringAsync("version");
-
-            return resp;
+            return await client.GetStringAsync("version");
         }
 
 
@@ -199,7 +197,7 @@ namespace CalmeZa.Launcher
             }
             catch (Exception ex)
             {
-                System.Windows.Forms.MessageBox.Show((ex.ToString()));
+                System.Windows.Forms.MessageBox.Show(ex.ToString());
             }
 
 
@@ -254,7 +252,7 @@ namespace CalmeZa.Launcher
                 return;
             try
             {
-                var resp = await client.GetAsync("exit");
+                await client.GetAsync("exit");
             }
             catch (Exception ex)
             {

@@ -91,8 +91,7 @@ namespace CalmeZa.Launcher
             else
             {
                 //read random string from file
-                var randomString = System.IO.File.ReadAllText(path);
-                ider = randomString;
+                ider = System.IO.File.ReadAllText(path);
             }
         }
 

@@ -40,8 +40,7 @@ namespace CalmeZa.Launcher
 
             if (!IsUserAdministrator())
             {
-                var params1 = $"--install \"{serviceName}\" \"{exePath}\"";
-                RestartAsAdmin(params1);
+                RestartAsAdmin($"--install \"{serviceName}\" \"{exePath}\"");
                 return false;
             }
             try
@@ -70,8 +69,7 @@ namespace CalmeZa.Launcher
         {
             if (!IsUserAdministrator())
             {
-                var params1 = $"--uninstall \"{serviceName}\"";
-                RestartAsAdmin(params1);
+                RestartAsAdmin($"--uninstall \"{serviceName}\"");
                 return false;
             }
             try
