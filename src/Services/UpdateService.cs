@@ -48,10 +48,10 @@ namespace CalmeZa.Launcher.Services
             if (System.IO.Directory.Exists(ierpBackup))
                 System.IO.Directory.Delete(ierpBackup, true);
             await Task.Delay(3000);
-            if (System.IO.Directory.Exists("IERP"))
-                System.IO.Directory.Move("IERP", ierpBackup);
+            if (System.IO.Directory.Exists(IERPHelper.WorkingDirectory))
+                System.IO.Directory.Move(IERPHelper.WorkingDirectory, ierpBackup);
             await Task.Delay(5000);
-            System.IO.Directory.Move(ierpUpdate, "IERP");
+            System.IO.Directory.Move(ierpUpdate, IERPHelper.WorkingDirectory);
             System.IO.File.Delete(updateFile.FullName);
 
         }
