@@ -35,8 +35,9 @@ namespace CalmeZa.Launcher.Tests
                 {
                     var context = updateServer.GetContext();
                     var file = Path.Combine(UpdatesDir, context.Request.Url.AbsolutePath.Trim('/'));
-                    context.Response.StatusCode = File.Exists(file) ? 200 : 404;
-                    var bytes = File.Exists(file) ? File.ReadAllBytes(file) : new byte[0];
+                    var found = File.Exists(file);
+                    context.Response.StatusCode = found ? 200 : 404;
+                    var bytes = found ? File.ReadAllBytes(file) : new byte[0];
                     context.Response.ContentLength64 = bytes.Length;
                     context.Response.OutputStream.Write(bytes, 0, bytes.Length);
                     context.Response.Close();
@@ -60,6 +61,10 @@ namespace CalmeZa.Launcher.Tests
             File.Copy(Path.Combine(BinDir, "CalmeZa.exe"), Path.Combine(folder, "CalmeZa.exe"));
             File.WriteAllText(Path.Combine(folder, "version.txt"), version);
         }
+
+        /// <summary>Starts the server stand-in from IERP/ by hand, as the server of the instance <paramref name="ider"/>.</summary>
+        protected Process StartServer(int port, string ider) =>
+            Process.Start(Path.Combine(Dir, "IERP", "CalmeZa.exe"), $"--urls \"http://*:{port}\" --ierp:appType=Test --ider={ider}");
 
         protected static int FreePort()
         {

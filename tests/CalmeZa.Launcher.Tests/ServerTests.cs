@@ -53,10 +53,9 @@ namespace CalmeZa.Launcher.Tests
         [Fact]
         public async Task KillAllIerpProcessEndsOnlyThisInstancesServer()
         {
-            var server = Path.Combine(Dir, "IERP", "CalmeZa.exe");
             int minePort = FreePort(), otherPort = FreePort();
-            var mine = Process.Start(server, $"--urls \"http://*:{minePort}\" --ierp:appType=Test --ider={Program.ider}");
-            var other = Process.Start(server, $"--urls \"http://*:{otherPort}\" --ierp:appType=Test --ider=X{Program.ider}");
+            var mine = StartServer(minePort, Program.ider);
+            var other = StartServer(otherPort, "X" + Program.ider);
             await WaitForServer(minePort);
             await WaitForServer(otherPort);
 

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.ServiceProcess;
 using Xunit;
@@ -24,9 +23,8 @@ namespace CalmeZa.Launcher.Tests
 
             Assert.True(ClosingMessageBoxes(() => ServiceHelper.StartService(name)));
             Assert.Equal(ServiceControllerStatus.Running, new ServiceController(name).Status);
-            var server = Path.Combine(Dir, "IERP", "CalmeZa.exe");
-            var mine = Process.Start(server, $"--urls \"http://*:{FreePort()}\" --ider={Program.ider}");
-            var other = Process.Start(server, $"--urls \"http://*:{FreePort()}\" --ider=X{Program.ider}");
+            var mine = StartServer(FreePort(), Program.ider);
+            var other = StartServer(FreePort(), "X" + Program.ider);
             Assert.True(ClosingMessageBoxes(() => ServiceHelper.StopService(name)));
             Assert.Equal(ServiceControllerStatus.Stopped, new ServiceController(name).Status);
             Assert.True(mine.WaitForExit(5000));
